@@ -63,6 +63,9 @@ public static class MobiFlightBundle
     // 最近一次写入模式（DeployWasmModules）的逐模拟结果；null = 本次会话尚未装过。
     public static IReadOnlyList<WasmSimResult>? LastWasmResults { get; private set; }
 
+    /// <summary>背光桥当前占用的模块；null = 未占用。</summary>
+    public static MfModuleInfo? BridgeHeldModule { get; set; }
+
     /// <summary>MobiFlight 随包文件夹（启动器程序目录旁）。</summary>
     public static string CoLocatedDir =>
         Path.Combine(AppContext.BaseDirectory, "MobiFlight");

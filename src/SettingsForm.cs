@@ -98,7 +98,7 @@ public sealed class SettingsForm : Form
         // list's order, and the list needs at least four entries.
         AddOptionRow(layout, 3, "飞行程序", _btnSim, new[] { "MSFS 2020", "MSFS 2024", "X-Plane", "P3D" }, i =>
         {
-            _simKey = Simulators.Known[i].Key;
+            _simKey = Simulators.Known[i].key;
             RefreshSimButtons();
         });
         RefreshSimButtons();
@@ -299,7 +299,7 @@ public sealed class SettingsForm : Form
     private void RefreshSimButtons()
     {
         for (var i = 0; i < _btnSim.Length; i++)
-            StyleThemeButton(_btnSim[i], Simulators.Known[i].Key == _simKey);
+            StyleThemeButton(_btnSim[i], Simulators.Known[i].key == _simKey);
     }
 
     private void AddTextRow(TableLayoutPanel layout, int row, string label, TextBox box, string value)
