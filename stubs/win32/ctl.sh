@@ -1,0 +1,18 @@
+#!/bin/sh
+# Win32 stand-in (user32, kernel32, dxva2) and the serial tty shim: build only, into out/.
+set -e
+cd "$(dirname "$0")"
+case "$1" in
+build)
+    mkdir -p out
+    cc="gcc -shared -fPIC -O2 -Wall"
+    $cc -o out/libuser32.so user32.c -lX11 -lXss -lXRes -lpthread
+    $cc -o out/libkernel32.so kernel32.c
+    $cc -o out/libdxva2.so dxva2.c
+    $cc -o out/libttyshim.so ttyshim.c -ldl
+    # Mono's own config maps kernel32.dll to __Internal: out/mono.config (MONO_CONFIG) sends
+    # SetThreadExecutionState to the stand-in instead
+    sed 's|<dllmap dll="i:kernel32.dll">|&<dllentry dll="libkernel32.so" name="SetThreadExecutionState" target="SetThreadExecutionState"/>|' \
+        /etc/mono/config > out/mono.config ;;
+*) echo "usage: $0 build" >&2; exit 2 ;;
+esac
