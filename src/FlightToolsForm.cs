@@ -475,7 +475,7 @@ public sealed class FlightToolsForm : Form
                 // timeout in either one lands in the catch below, while an HTTP error status comes
                 // back as text.
                 string metar = await FetchRawAsync("metar", id, "rawOb");
-                string taf = await FetchRawAsync("taf", id, "rawTaf");
+                string taf = await FetchRawAsync("taf", id, "rawTAF");
                 output.Text = id + "\r\n" + metar + "\r\n\r\n" + id + "\r\n" + taf;
             }
             catch (Exception ex)
