@@ -220,15 +220,15 @@ public sealed class FlightToolsForm : Form
             double cross = D(ws) * Math.Sin(Rad(diff));            // 侧风，右侧为正
             // 偏流角 = asin(风速 × sin(风角) / 真空速)
             double need = Deg(Math.Asin(Math.Clamp((D(ws) * Math.Sin(Rad(diff))) / D(tas), -1, 1)));
-            // The heading is the track minus the drift angle, wrapped to 0–360. In the example,
-            // 240 − 4.8 ≈ 235°.
-            double hdg = Norm360(D(rwy) - need);
+            // The heading is the track plus the drift angle (the nose turns into the wind), wrapped
+            // to 0–360. In the example, 240 + 4.8 ≈ 245°.
+            double hdg = Norm360(D(rwy) + need);
             // Ground speed is TAS along the track less the headwind component. In the example, 120
             // × cos 4.8° − 17.3 ≈ 102 kt.
             double gs = D(tas) * Math.Cos(Rad(need)) - D(ws) * Math.Cos(Rad(diff));
             result.ForeColor = Theme.TextPrimary;
             result.Text = $"跑道风分量：{(head >= 0 ? "顶风" : "顺风")} {Math.Abs(head):F0} kt · 侧风 {Math.Abs(cross):F0} kt（风从{(cross >= 0 ? "右" : "左")}侧来）\r\n"
-                + $"偏流修正：{(need >= 0 ? "左" : "右")}修 {Math.Abs(need):F1}° · 应飞航向 {hdg:F0}°\r\n"
+                + $"偏流修正：{(need >= 0 ? "右" : "左")}修 {Math.Abs(need):F1}° · 应飞航向 {hdg:F0}°\r\n"
                 + $"预计地速：{gs:F0} kt";
         });
         return b;
@@ -417,10 +417,10 @@ public sealed class FlightToolsForm : Form
             // sides.
             double rel = side.SelectedIndex == 0 ? Norm360(hdgv - ih) : Norm360(ih - hdgv);
             string mode, how;
-            // Within 70° either side of the inbound course is direct entry, 70–180° is teardrop
-            // and 180–290° is parallel. Norm360 turns a negative difference such as −30 into 330,
-            // which falls in the direct sector.
-            if (rel <= 70 || rel >= 290) { mode = "直接进入（Direct）"; how = "过等待定位点后，直接转向出航航向进入等待航线。"; }
+            // Within 110° right and 70° left of the inbound course is direct entry (180°), 110–180° is
+            // teardrop and 180–290° is parallel. Norm360 turns a negative difference such as −30 into
+            // 330, which falls in the direct sector.
+            if (rel <= 110 || rel >= 290) { mode = "直接进入（Direct）"; how = "过等待定位点后，直接转向出航航向进入等待航线。"; }
             else if (rel <= 180) { mode = "泪滴进入（Teardrop）"; how = "过定位点后朝等待一侧偏置约 30° 飞出航段时间，再转回切入入航航线。"; }
             else { mode = "平行进入（Parallel）"; how = "过定位点后转到非等待一侧与入航向平行反向飞行，再转回切入入航航线。"; }
             res2.Text = $"夹角 {rel:F0}° → {mode}\r\n{how}\r\n（按 FAA 扇区规则判定，实际以管制指令与航图为准）";
