@@ -19,7 +19,7 @@ start_xvfb
 start_standins
 cd "$TEST_DIR"
 set +e
-mono SolveRen.Tests.exe -noColor | tee "$SOLVEREN_RUN/tests.log"
+timeout 2400 mono SolveRen.Tests.exe -noColor | tee "$SOLVEREN_RUN/tests.log"
 rc=${PIPESTATUS[0]}
 set -e
 # 统一的收尾行：N passed, N failed
