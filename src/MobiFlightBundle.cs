@@ -205,7 +205,7 @@ public static class MobiFlightBundle
             {
                 foreach (var p in new[] { pfdMf, mfdMf })
                 {
-                    var text = PatchSerials(ReadResourceText(Path.GetFileName(p)), detected);
+                    var text = PatchSerials(ReadResourceText(Path.GetFileName(p)), detected, File.Exists(p) ? File.ReadAllText(p) : null);
                     File.WriteAllText(p, text);
                 }
             }
@@ -264,7 +264,7 @@ public static class MobiFlightBundle
     private static readonly string[] ZoneOrder = ["L1", "L2", "B1", "R1"];
 
     /// <summary>把 .mfproj 各页的 ModuleSerial 换成实测模块的值。</summary>
-    private static string PatchSerials(string mfprojText, IReadOnlyDictionary<string, MfModuleInfo> detected)
+    private static string PatchSerials(string mfprojText, IReadOnlyDictionary<string, MfModuleInfo> detected, string? deployedText = null)
     {
         // With nothing detected, the serials already in the embedded or existing text are kept as
         // they are.
@@ -283,11 +283,13 @@ public static class MobiFlightBundle
             if (z != null && !byZone.ContainsKey(z)) byZone[z] = m;
         }
 
-        // 第二步：自定义名字的页 → 按页的旧 ModuleSerial 匹配实测
+        // 第二步：自定义名字的页 → 按页的旧 ModuleSerial 匹配实测（旧绑定取已部署配置，没有或读不了才取内嵌资源）
+        var old = pages;
+        try { if (deployedText != null && JsonNode.Parse(deployedText)?["ConfigFiles"] is JsonArray d) old = d; } catch { }
         for (var i = 0; i < pages.Count && i < ZoneOrder.Length; i++)
         {
             if (byZone.ContainsKey(ZoneOrder[i])) continue;
-            if (pages[i]?["ConfigItems"] is not JsonArray items || items.Count == 0) continue;
+            if (i >= old.Count || old[i]?["ConfigItems"] is not JsonArray items || items.Count == 0) continue;
             // Only the first item's ModuleSerial is used as the page's old binding.
             var oldSerial = items[0]?["ModuleSerial"]?.GetValue<string>() ?? "";
             var snPos = oldSerial.LastIndexOf("SN-", StringComparison.OrdinalIgnoreCase);
