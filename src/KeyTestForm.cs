@@ -324,6 +324,7 @@ public sealed class KeyTestForm : Form
         {
             int n;
             try { n = link.Port.BaseStream.Read(chunk, 0, chunk.Length); }
+            catch (TimeoutException) { continue; } // 300 ms 内没有按键：接着等
             catch { break; } // 端口被关闭，线程自然结束
             if (n <= 0) continue;
 
