@@ -196,6 +196,7 @@ public class HardwareTests
             var progress = TestHost.Field<Label>(form, "_lblProgress");
             await TestHost.Until(() => status.Text == "已识别模块：L1、L2、B1、R1。逐个按下面板上的键和旋钮即可。", "识别四块模块");
             var chips = TestHost.Field<Dictionary<string, Label>>(form, "_chips");
+            await Task.Delay(1000);   // 按键之间常隔好几秒：读线程超时后须接着读
             using (var fifo = new FileStream(Path.Combine(TestHost.PanelDir, "control"), FileMode.Open, FileAccess.Write))
             using (var w = new StreamWriter(fifo)) w.Write("B1 7,DTO,0\nL1 6,E04_HDG,2\n");
             await TestHost.Until(() => chips["DTO"].BackColor == Theme.StatusOk && chips["E04_HDG"].BackColor == Theme.StatusOk, "两个芯片变绿");
@@ -209,7 +210,11 @@ public class HardwareTests
             on.PerformClick();
             await TestHost.Until(() => Log().Skip(from).Any(l => l.EndsWith(" B1 2,0,255")), "B1 收到背光开", 3000);
         }
-        finally { form.Close(); }
+        finally
+        {
+            form.Close();
+            await Task.Delay(500);   // 等读线程退出，免得它读到下一个测试重开同一串口的应答
+        }
     });
 
     [Fact]

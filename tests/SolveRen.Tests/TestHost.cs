@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Reflection;
 
 [assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly)]
+[assembly: AssemblyFixture(typeof(SolveRen.Tests.TestHost.UiShutdown))]
 
 namespace SolveRen.Tests;
 
@@ -11,13 +12,24 @@ namespace SolveRen.Tests;
 /// </summary>
 internal static class TestHost
 {
+    private static Thread? _uiThread;
     private static readonly SynchronizationContext UiContext = StartUiThread();
+
+    /// <summary>全部测试跑完后结束界面线程的消息循环，否则 mono 退出时会一直等它。</summary>
+    public sealed class UiShutdown : IDisposable
+    {
+        public void Dispose()
+        {
+            UiContext.Send(_ => Application.ExitThread(), null);
+            _uiThread!.Join(5000);
+        }
+    }
 
     private static SynchronizationContext StartUiThread()
     {
         SynchronizationContext? ctx = null;
         using var ready = new ManualResetEventSlim();
-        var t = new Thread(() =>
+        var t = _uiThread = new Thread(() =>
         {
             Application.EnableVisualStyles();
             ctx = new WindowsFormsSynchronizationContext();
