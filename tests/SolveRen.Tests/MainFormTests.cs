@@ -106,6 +106,22 @@ public class MainFormTests
         TestHost.Exit(form);
     });
 
+    [Fact]
+    public Task Tray_settings_and_feedback_and_the_guide_button_open_their_dialogs() => TestHost.Ui(async () =>
+    {
+        var form = new MainForm(Fresh());
+        form.Show();
+        form.Hide();
+        using var answer = new TestHost.ModalAnswerer("取消", "OK");
+        TestHost.TrayItem(form, "设置…").PerformClick();
+        Assert.True(form.Visible);
+        TestHost.TrayItem(form, "意见反馈").PerformClick();
+        TestHost.Find<RoundedButton>(form, "使用向导").PerformClick();
+        Assert.Equal(new[] { "设置 · TELRAVEL 启动器", "意见反馈 · TELRAVEL 启动器", "使用向导 · 开发中" }, answer.Titles);
+        await Task.Yield();
+        TestHost.Exit(form);
+    });
+
     [Fact(Timeout = 30000)] // 跨线程 Show 在 Mono 下会卡死界面线程
     public Task RequestShow_from_another_thread_shows_hidden_launcher() => TestHost.Ui(async () =>
     {
