@@ -8,7 +8,7 @@ install_packages() {
   [ ${#missing[@]} -eq 0 ] && return 0
   if [ "$(id -u)" != 0 ]; then echo "缺少软件包：${missing[*]}（请以 root 运行一次）" >&2; return 1; fi
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${missing[@]}" >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 }
 
 export SOLVEREN_RUN=${SOLVEREN_RUN:-/tmp/solveren-run}
