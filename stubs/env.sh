@@ -17,7 +17,6 @@ export XG1000_PANEL_DIR=${XG1000_PANEL_DIR:-$SOLVEREN_RUN/panel}
 export SOLVEREN_WEB_DIR=${SOLVEREN_WEB_DIR:-$SOLVEREN_RUN/web}
 export WINDIR=${WINDIR:-$SOLVEREN_RUN/windows}
 export LD_LIBRARY_PATH=$ROOT/stubs/win32/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
-export LD_PRELOAD=$ROOT/stubs/win32/out/libttyshim.so
 export MONO_CONFIG=$ROOT/stubs/win32/out/mono.config   # kernel32.dll 指到 libkernel32.so（mono 默认映射到 __Internal）
 export MONO_IOMAP=all
 APP_DIR=$ROOT/src/bin/Debug/net48
@@ -42,7 +41,9 @@ build_all() {
   rm -rf "$APP_DIR/MobiFlight" && cp -r "$ROOT/stubs/MobiFlight/out/MobiFlight" "$APP_DIR/MobiFlight"
 }
 
+# 串口 tty 垫片在构建之后才有：只给替身和 mono 进程预载，构建时不设（否则 ld.so 的报错被编译器当成错误）
 start_standins() {
+  export LD_PRELOAD=$ROOT/stubs/win32/out/libttyshim.so
   "$ROOT/stubs/panel/ctl.sh" start
   "$ROOT/stubs/web/ctl.sh" start
   "$ROOT/stubs/sim/ctl.sh" setup
