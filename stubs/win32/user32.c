@@ -159,20 +159,13 @@ BOOL GetWindowRect(HWND h, RECT *r)
     return ok;
 }
 
-/* flags: SWP_NOSIZE 1, SWP_NOMOVE 2, SWP_NOZORDER 4, SWP_SHOWWINDOW 0x40, SWP_HIDEWINDOW 0x80；
-   after: HWND_TOP 0 / HWND_TOPMOST -1 / HWND_NOTOPMOST -2 置顶，HWND_BOTTOM 1 置底，窗口 = 放到它下面 */
+/* src 只以 SWP_NOZORDER | SWP_NOACTIVATE 调用：移动并改大小，Z 序不动 */
 BOOL SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, unsigned flags)
 {
     XWindowAttributes a;
-    intptr_t z = (intptr_t)after;
-    XWindowChanges c = { x, y, cx > 0 ? cx : 1, cy > 0 ? cy : 1, 0, (Window)z, z >= 1 ? Below : Above };
-    unsigned m = (flags & 2 ? 0 : CWX | CWY) | (flags & 1 ? 0 : CWWidth | CWHeight)
-                 | (flags & 4 ? 0 : z > 1 ? CWSibling | CWStackMode : CWStackMode);
     Display *d = lock();
     int ok = attrs(d, h, &a);
-    if (ok) XConfigureWindow(d, W, m, &c);
-    if (ok && flags & 0x40) XMapWindow(d, W);
-    if (ok && flags & 0x80) XUnmapWindow(d, W);
+    if (ok) XMoveResizeWindow(d, W, x, y, cx > 0 ? cx : 1, cy > 0 ? cy : 1);
     unlock();
     return ok;
 }
