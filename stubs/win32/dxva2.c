@@ -1,27 +1,21 @@
 /* Stand-in for Windows dxva2.dll (monitor configuration): one physical monitor per HMONITOR (same handle),
-   brightness 0..100 kept in the file monitor<handle> under $SOLVEREN_DXVA2_DIR
-   (default ${SOLVEREN_RUN:-/tmp/solveren-run}/dxva2). */
+   brightness 0..100 kept in the file monitor<handle> under $SOLVEREN_DXVA2_DIR. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <sys/stat.h>
 
 typedef int BOOL;
 typedef uint32_t DWORD;
 typedef struct { void *hPhysicalMonitor; uint16_t szPhysicalMonitorDescription[128]; } PHYSICAL_MONITOR;
 
-static void path(void *h, char *p, char *tmp)
+/* 状态文件路径；目录由 stubs/env.sh 给出并建好，没有时读写都失败 */
+static int path(void *h, char *p, char *tmp)
 {
-    const char *dir = getenv("SOLVEREN_DXVA2_DIR"), *run = getenv("SOLVEREN_RUN");
-    char def[1024];
-    if (!dir || !*dir) {
-        snprintf(def, sizeof def, "%s/dxva2", run && *run ? run : "/tmp/solveren-run");
-        mkdir(run && *run ? run : "/tmp/solveren-run", 0755);
-        dir = def;
-    }
-    mkdir(dir, 0755);
+    const char *dir = getenv("SOLVEREN_DXVA2_DIR");
+    if (!dir || !*dir) return 0;
     snprintf(p, 1100, "%s/monitor%lu", dir, (unsigned long)(uintptr_t)h);
     snprintf(tmp, 1100, "%s.tmp", p);
+    return 1;
 }
 
 BOOL GetNumberOfPhysicalMonitorsFromHMONITOR(void *hmon, DWORD *n)
@@ -48,8 +42,7 @@ BOOL GetMonitorBrightness(void *h, DWORD *min, DWORD *cur, DWORD *max)
 {
     char p[1100], tmp[1100];
     unsigned v = 80; /* 无状态文件时的初始亮度 */
-    if (!h || !min || !cur || !max) return 0;
-    path(h, p, tmp);
+    if (!h || !min || !cur || !max || !path(h, p, tmp)) return 0;
     FILE *f = fopen(p, "r");
     if (f) {
         if (fscanf(f, "%u", &v) != 1 || v > 100) v = 80;
@@ -62,8 +55,7 @@ BOOL GetMonitorBrightness(void *h, DWORD *min, DWORD *cur, DWORD *max)
 BOOL SetMonitorBrightness(void *h, DWORD v)
 {
     char p[1100], tmp[1100];
-    if (!h || v > 100) return 0;
-    path(h, p, tmp);
+    if (!h || v > 100 || !path(h, p, tmp)) return 0;
     FILE *f = fopen(tmp, "w");
     if (!f) return 0;
     fprintf(f, "%u\n", v);
