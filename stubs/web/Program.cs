@@ -76,11 +76,10 @@ app.MapGet("/v2/lat/{lat}/lon/{lon}/dist/{dist}", (string lat, string lon, strin
     double la = double.Parse(lat, inv), lo = double.Parse(lon, inv), nm = double.Parse(dist, inv);
     var ac = d.Aircraft.Select(a => (a, nm: Km(la, lo, a.Lat, a.Lon) / 1.852)).Where(x => x.nm <= nm).Select(x => new
     {
-        hex = x.a.Hex, type = "adsb_icao", flight = x.a.Flight.PadRight(8), t = x.a.T, alt_baro = x.a.Alt > 0 ? (object)x.a.Alt : "ground",
-        gs = x.a.Gs, track = x.a.Track, baro_rate = x.a.Rate, lat = x.a.Lat, lon = x.a.Lon, dst = Math.Round(x.nm, 1),
-    }).ToList();
-    long ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-    return Json(new { ac, msg = "No error", now = ms, total = ac.Count, ctime = ms, ptime = 0 });
+        hex = x.a.Hex, flight = x.a.Flight.PadRight(8), t = x.a.T, alt_baro = x.a.Alt > 0 ? (object)x.a.Alt : "ground",
+        gs = x.a.Gs, track = x.a.Track, baro_rate = x.a.Rate, lat = x.a.Lat, lon = x.a.Lon,
+    });
+    return Json(new { ac });
 }).RequireHost("api.adsb.lol");
 
 // ---- OpenSky：框内目标，states 行按 OpenSky 字段顺序，米/米每秒 ----
@@ -90,12 +89,11 @@ app.MapGet("/api/states/all", (HttpRequest r) =>
     var states = d.Aircraft.Where(a => a.Lat >= Q(r, "lamin", -90) && a.Lat <= Q(r, "lamax", 90) && a.Lon >= Q(r, "lomin", -180) && a.Lon <= Q(r, "lomax", 180))
         .Select(a => new object?[] { a.Hex, a.Flight.PadRight(8), "China", t, t, a.Lon, a.Lat, a.Alt > 0 ? Math.Round(a.Alt * 0.3048, 2) : null, a.Alt <= 0,
             Math.Round(a.Gs * 0.514444, 2), a.Track, Math.Round(a.Rate * 0.00508, 2), null, a.Alt > 0 ? Math.Round(a.Alt * 0.3048 + 60, 2) : null, null, false, 0 }).ToList();
-    return Json(new { time = t, states = states.Count > 0 ? states : null });
+    return Json(new { states = states.Count > 0 ? states : null });
 }).RequireHost("opensky-network.org");
 
 // ---- aviationweather：按 ids 给 METAR/TAF，原文由数据拼出；未知代码不出现（全无则 []） ----
 IEnumerable<Airport> Ids(HttpRequest r) => List(r, "ids").Select(i => d.Airports.FirstOrDefault(a => a.Id.Equals(i, StringComparison.OrdinalIgnoreCase))).OfType<Airport>();
-string Iso(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", inv);
 app.MapGet("/api/data/metar", (HttpRequest r) =>
 {
     var now = DateTime.UtcNow;
@@ -109,12 +107,11 @@ app.MapGet("/api/data/metar", (HttpRequest r) =>
         string[] rank = { "FEW", "SCT", "BKN", "OVC" };
         return new
         {
-            icaoId = a.Id, receiptTime = Iso(obs.AddMinutes(3)), obsTime = new DateTimeOffset(obs).ToUnixTimeSeconds(), reportTime = Iso(obs),
+            icaoId = a.Id, obsTime = new DateTimeOffset(obs).ToUnixTimeSeconds(),
             temp = a.Temp, dewp = a.Dewp, wdir = a.Wdir, wspd = a.Wspd, wgst = a.Wgst, visib = a.Vis >= 9999 ? "6+" : (object)Math.Round(sm, 1),
-            altim = a.Altim, wxString = a.Wx, metarType = "METAR", rawOb = $"METAR {a.Id} {obs:ddHHmm}Z {Wind(a)} {Sky(a)} {TT(a.Temp)}/{TT(a.Dewp)} Q{a.Altim} NOSIG",
-            lat = a.Lat, lon = a.Lon, elev = a.Elev, name = a.Name,
-            cover = Cavok(a) ? "CAVOK" : a.Clouds.Length == 0 ? "CLR" : a.Clouds.MaxBy(c => Array.IndexOf(rank, c.Cover))!.Cover,
-            clouds = a.Clouds.Select(c => new { cover = c.Cover, @base = c.Base }), fltCat = cat,
+            altim = a.Altim, rawOb = $"METAR {a.Id} {obs:ddHHmm}Z {Wind(a)} {Sky(a)} {TT(a.Temp)}/{TT(a.Dewp)} Q{a.Altim} NOSIG",
+            lat = a.Lat, lon = a.Lon, name = a.Name,
+            cover = Cavok(a) ? "CAVOK" : a.Clouds.Length == 0 ? "CLR" : a.Clouds.MaxBy(c => Array.IndexOf(rank, c.Cover))!.Cover, fltCat = cat,
         };
     }));
 }).RequireHost("aviationweather.gov");
@@ -125,35 +122,25 @@ app.MapGet("/api/data/taf", (HttpRequest r) =>
     DateTime iss = from.AddHours(-1), to = from.AddHours(30);
     return Json(Ids(r).Select(a => new
     {
-        icaoId = a.Id, bulletinTime = Iso(iss), issueTime = Iso(iss), validTimeFrom = new DateTimeOffset(from).ToUnixTimeSeconds(), validTimeTo = new DateTimeOffset(to).ToUnixTimeSeconds(),
+        icaoId = a.Id,
         rawTAF = $"TAF {a.Id} {iss:ddHHmm}Z {from:ddHH}/{to:ddHH} {Wind(a)} {Sky(a)}" + (a.Becmg is null ? "" : $" BECMG {from.AddHours(6):ddHH}/{from.AddHours(8):ddHH} {a.Becmg}") + "=",
-        mostRecent = 1, lat = a.Lat, lon = a.Lon, elev = a.Elev, name = a.Name,
     }));
 }).RequireHost("aviationweather.gov");
 
 // ---- IP 定位：数据文件里的本机位置 + 本机当前 UTC 偏移 ----
-app.MapGet("/json/{ip?}", (HttpContext c, string? ip) =>
+app.MapGet("/json/{ip?}", (HttpRequest r) =>
 {
-    bool zh = c.Request.Query["lang"] == "zh-CN";
     var all = new Dictionary<string, object?>
     {
-        ["status"] = "success", ["country"] = zh ? d.Here.Country : d.Here.CountryEn, ["countryCode"] = d.Here.CountryCode, ["regionName"] = d.Here.Region,
-        ["city"] = zh ? d.Here.City : d.Here.CityEn, ["lat"] = d.Here.Lat, ["lon"] = d.Here.Lon, ["timezone"] = TimeZoneInfo.Local.Id, ["offset"] = MachineOffset(),
-        ["query"] = ip ?? c.Connection.RemoteIpAddress?.ToString(),
+        ["status"] = "success", ["city"] = r.Query["lang"] == "zh-CN" ? d.Here.City : d.Here.CityEn, ["lat"] = d.Here.Lat, ["lon"] = d.Here.Lon, ["offset"] = MachineOffset(),
     };
-    var f = List(c.Request, "fields");
+    var f = List(r, "fields");
     return Json(all.Where(k => f.Length > 0 ? f.Contains(k.Key) : k.Key != "offset").ToDictionary(k => k.Key, k => k.Value));
 }).RequireHost("ip-api.com");
-app.MapGet("/{ip?}", (HttpContext c, string? ip) =>
+app.MapGet("/{ip?}", () => Json(new
 {
-    var off = TimeSpan.FromSeconds(MachineOffset());
-    return Json(new
-    {
-        ip = ip ?? c.Connection.RemoteIpAddress?.ToString(), success = true, type = "IPv4", country = d.Here.CountryEn, country_code = d.Here.CountryCode,
-        region = d.Here.Region, city = d.Here.CityEn, latitude = d.Here.Lat, longitude = d.Here.Lon,
-        timezone = new { id = TimeZoneInfo.Local.Id, offset = (int)off.TotalSeconds, utc = (off < TimeSpan.Zero ? "-" : "+") + off.ToString(@"hh\:mm") },
-    });
-}).RequireHost("ipwho.is");
+    success = true, city = d.Here.CityEn, latitude = d.Here.Lat, longitude = d.Here.Lon, timezone = new { offset = MachineOffset() },
+})).RequireHost("ipwho.is");
 
 // ---- 更新通道：$SOLVEREN_WEB_DIR 里的文件（version.json、下载包），反馈逐行追加到 feedback.jsonl ----
 app.MapGet("/{**file}", (string? file) =>
@@ -197,8 +184,8 @@ static string Sky(Airport a) => Cavok(a) ? "CAVOK"
     : $"{Math.Min(a.Vis, 9999):0000}" + (a.Wx is null ? "" : " " + a.Wx) + " " + (a.Clouds.Length == 0 ? "NSC" : string.Join(" ", a.Clouds.Select(c => $"{c.Cover}{c.Base / 100:000}")));
 
 record Data(Here Here, Station[] Stations, Plane[] Aircraft, Airport[] Airports);
-record Here(string City, string CityEn, string Country, string CountryEn, string CountryCode, string Region, double Lat, double Lon);
+record Here(string City, string CityEn, double Lat, double Lon);
 record Station(double Lat, double Lon, string Tz, int Offset, double Temp, double Apparent, int Humidity, int Code, double Wind, int WindDir, double Pressure);
 record Plane(string Hex, string Flight, string T, double Lat, double Lon, int Alt, int Gs, int Track, int Rate);
 record Cloud(string Cover, int Base);
-record Airport(string Id, string Name, double Lat, double Lon, int Elev, int Temp, int Dewp, int Wdir, int Wspd, int? Wgst, int Vis, string? Wx, Cloud[] Clouds, int Altim, string? Becmg);
+record Airport(string Id, string Name, double Lat, double Lon, int Temp, int Dewp, int Wdir, int Wspd, int? Wgst, int Vis, string? Wx, Cloud[] Clouds, int Altim, string? Becmg);
