@@ -8,7 +8,8 @@ install_packages() {
   [ ${#missing[@]} -eq 0 ] && return 0
   if [ "$(id -u)" != 0 ]; then echo "缺少软件包：${missing[*]}（请以 root 运行一次）" >&2; return 1; fi
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+  # 软件包的安装脚本要跑 mono 工具：不带启动器运行时的 mono 变量（MONO_CONFIG 所指的文件此时还没有）
+  env -u MONO_CONFIG -u MONO_IOMAP -u LD_LIBRARY_PATH DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 }
 
 export SOLVEREN_RUN=${SOLVEREN_RUN:-/tmp/solveren-run}
