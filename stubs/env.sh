@@ -9,7 +9,7 @@ install_packages() {
   if [ "$(id -u)" != 0 ]; then echo "缺少软件包：${missing[*]}（请以 root 运行一次）" >&2; return 1; fi
   apt-get update -qq
   # 软件包的安装脚本要跑 mono 工具：不带启动器运行时的 mono 变量（MONO_CONFIG 所指的文件此时还没有）
-  env -u MONO_CONFIG -u MONO_IOMAP -u LD_LIBRARY_PATH DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+  env -u MONO_CONFIG -u MONO_IOMAP -u LD_LIBRARY_PATH -u TZDIR DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 }
 
 export SOLVEREN_RUN=${SOLVEREN_RUN:-/tmp/solveren-run}
@@ -20,6 +20,7 @@ export WINDIR=${WINDIR:-$SOLVEREN_RUN/windows}
 export LD_LIBRARY_PATH=$ROOT/stubs/win32/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export MONO_CONFIG=$ROOT/stubs/win32/out/mono.config   # kernel32.dll 指到 libkernel32.so（mono 默认映射到 __Internal）
 export MONO_IOMAP=all
+export TZDIR=$ROOT/stubs/win32/out/zoneinfo   # 系统时区加 src/ 所用的 Windows 时区 id
 APP_DIR=$ROOT/src/bin/Debug/net48
 TEST_DIR=$ROOT/tests/SolveRen.Tests/bin/Debug/net48
 mkdir -p "$SOLVEREN_RUN" "$SOLVEREN_DXVA2_DIR" "$XG1000_PANEL_DIR" "$SOLVEREN_WEB_DIR" "$WINDIR"

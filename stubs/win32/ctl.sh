@@ -1,5 +1,5 @@
 #!/bin/sh
-# Win32 stand-in (user32, kernel32, dxva2) and the serial tty shim: build only, into out/.
+# Win32 stand-in (user32, kernel32, dxva2, time-zone ids) and the serial tty shim: build only, into out/.
 set -e
 cd "$(dirname "$0")"
 case "$1" in
@@ -13,6 +13,12 @@ build)
     # Mono's own config maps kernel32.dll to __Internal: out/mono.config (MONO_CONFIG) sends
     # SetThreadExecutionState to the stand-in instead
     sed 's|<dllmap dll="i:kernel32.dll">|&<dllentry dll="libkernel32.so" name="SetThreadExecutionState" target="SetThreadExecutionState"/>|' \
-        /etc/mono/config > out/mono.config ;;
+        /etc/mono/config > out/mono.config
+    # Windows time-zone ids that src/ names, as links into the system's zoneinfo: out/zoneinfo (TZDIR)
+    rm -rf out/zoneinfo && mkdir out/zoneinfo
+    ln -s /usr/share/zoneinfo/* out/zoneinfo/
+    ln -s /usr/share/zoneinfo/Asia/Shanghai "out/zoneinfo/China Standard Time"
+    ln -s /usr/share/zoneinfo/Europe/London "out/zoneinfo/GMT Standard Time"
+    ln -s /usr/share/zoneinfo/America/New_York "out/zoneinfo/Eastern Standard Time" ;;
 *) echo "usage: $0 build" >&2; exit 2 ;;
 esac
