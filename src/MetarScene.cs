@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SolveRen
 {
@@ -163,9 +164,14 @@ namespace SolveRen
             // whatever the number.
             bool plus = vis.Contains('+');
             string digits = new string(vis.Where(c => char.IsDigit(c) || c == '.').ToArray());
-            // Only digits and dots are kept, so a fraction such as "1/2" becomes "12" and parses
-            // as 12 statute miles, which then shows as "≥10 km".
-            if (double.TryParse(digits, out double v))
+            // A fraction such as "1/2" or "1 1/2" is the whole miles plus numerator over
+            // denominator, so a half mile is 0.5 rather than the merged digits "12".
+            var frac = Regex.Match(vis, @"(?:(\d+)\s+)?(\d+)/(\d+)");
+            double v = 0;
+            if (frac.Success)
+                v = (frac.Groups[1].Success ? double.Parse(frac.Groups[1].Value) : 0)
+                    + double.Parse(frac.Groups[2].Value) / double.Parse(frac.Groups[3].Value);
+            if (frac.Success || double.TryParse(digits, out v))
             {
                 // One statute mile is about 1.609 km, so "6" gives 9.654 km and shows "9.7 km",
                 // while "7" gives 11.263 km and shows "≥10 km".

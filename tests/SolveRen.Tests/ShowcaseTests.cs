@@ -59,6 +59,10 @@ public class ShowcaseTests
         }
         Assert.Equal(0, TestHost.Field<int>(sc, "_sceneIndex"));
 
+        // 能见度按英里分数报：1/2 SM ≈ 0.8 km，1 1/2 SM ≈ 2.4 km
+        var visToKm = typeof(MetarScene).GetMethod("VisToKm", BindingFlags.Static | BindingFlags.NonPublic)!;
+        Assert.Equal(new[] { "0.8 km", "2.4 km" }, new[] { "1/2", "1 1/2" }.Select(v => (string)visToKm.Invoke(null, [v])!));
+
         Call(sc, typeof(ShowcaseForm), "OnKeyDown", new KeyEventArgs(Keys.Space));
         Assert.True(sc.IsDisposed);
         Assert.Null(typeof(MainForm).GetField("_showcase", Priv)!.GetValue(form));
