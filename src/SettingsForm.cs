@@ -203,17 +203,6 @@ public sealed class SettingsForm : Form
         };
         saveBtn.Click += (_, _) =>
         {
-            _settings.ThemeMode = _themeMode;
-            _settings.Simulator = _simKey;
-            // All whitespace is removed and the text is uppercased, so "ca 1234" is saved as
-            // "CA1234".
-            _settings.TrackCallsign = _txtTrack.Text.Trim().Replace(" ", "").ToUpperInvariant();
-            _settings.MetarAirport = _txtMetar.Text.Trim().ToUpperInvariant();
-            _settings.ShowcaseIdleMinutes = _showcaseIdle;
-            _settings.ShowcaseRotateSeconds = _showcaseRotate;
-            _settings.MobiflightPath = _txtMobiflight.Text.Trim();
-            _settings.PfdConfigPath = _txtPfd.Text.Trim();
-            _settings.MfdConfigPath = _txtMfd.Text.Trim();
             // Unpinning and clearing the cache makes the next automatic lookup start fresh. The
             // pinned city and coordinates themselves are kept.
             if (_locAutoRequested)
@@ -243,6 +232,17 @@ public sealed class SettingsForm : Form
                 _settings.ShowcaseWeatherLon = lo;
                 _settings.ShowcaseLocationPinned = true;
             }
+            _settings.ThemeMode = _themeMode;
+            _settings.Simulator = _simKey;
+            // All whitespace is removed and the text is uppercased, so "ca 1234" is saved as
+            // "CA1234".
+            _settings.TrackCallsign = _txtTrack.Text.Trim().Replace(" ", "").ToUpperInvariant();
+            _settings.MetarAirport = _txtMetar.Text.Trim().ToUpperInvariant();
+            _settings.ShowcaseIdleMinutes = _showcaseIdle;
+            _settings.ShowcaseRotateSeconds = _showcaseRotate;
+            _settings.MobiflightPath = _txtMobiflight.Text.Trim();
+            _settings.PfdConfigPath = _txtPfd.Text.Trim();
+            _settings.MfdConfigPath = _txtMfd.Text.Trim();
             SettingsStore.Save(_settings);
             // The theme is only applied at the next launch. The notice is shown only when the
             // theme actually differs from the one loaded.

@@ -35,6 +35,7 @@ public class DialogTests
         var dlg = new SettingsForm(s);
         dlg.Show();
         TestHost.Field<TextBox>(dlg, "_txtLocLat").Text = "95";
+        Click(dlg, "X-Plane");
         using (var answer = new TestHost.ModalAnswerer("OK"))
         {
             Click(dlg, "保存");
@@ -43,6 +44,7 @@ public class DialogTests
         }
         Assert.True(dlg.Visible && !dlg.IsDisposed);
         Assert.Equal(before, File.ReadAllText(SettingsStore.SettingsFile));
+        Assert.Equal("msfs2020", s.Simulator);   // 没保存成：调用方手里的设置也不变（之后取消即原样）
         Click(dlg, "恢复自动");
         Click(dlg, "保存");
         Assert.True(dlg.IsDisposed);
