@@ -95,10 +95,11 @@ public sealed class WeatherScene : IShowcaseScene
     /// <summary>矢量天气图标（不依赖 emoji 字体，支持任意分辨率）。code 为 Open-Meteo 天气代码。</summary>
     private static void DrawWeatherIcon(Graphics g, float cx, float cy, float r, int code)
     {
-        // Code 0 draws the sun alone, and code 1 draws the sun and a cloud. Every code of 1 or
-        // more gets a cloud, with rain, snow or lightning added below it.
+        // Code 0 draws the sun alone, and code 1 draws the sun and a cloud. Fog (45, 48) gets the
+        // fog lines; every other code of 1 or more gets a cloud, with rain, snow or lightning
+        // added below it.
         bool clear = code is 0 or 1;
-        bool cloud = code >= 1;
+        bool cloud = code >= 1 && code is not (45 or 48);
         bool rain = code is 51 or 53 or 55 or 61 or 63 or 65 or 66 or 67 or (>= 80 and <= 82);
         bool snow = code is 71 or 73 or 75 or 77 or 85 or 86;
         bool thunder = code is 95 or 96 or 99;
@@ -165,7 +166,7 @@ public sealed class WeatherScene : IShowcaseScene
                 g.FillPolygon(tb, bolt);
             }
         }
-        // These horizontal lines are drawn only when no other element applies.
+        // These horizontal lines are drawn only when no other element applies, which is fog.
         if (!clear && !cloud && !rain && !snow && !thunder)
         {
             using var fp = new Pen(Color.FromArgb(170, 178, 188), Math.Max(1.5f, r * 0.14f));
