@@ -105,7 +105,7 @@ public sealed class FlightRadarScene : IShowcaseScene
                 {
                     string lbl = ctx.LocCity;
                     var ls2 = g.MeasureString(lbl, f);
-                    g.DrawString(lbl, f, new SolidBrush(Amber), cx - ls2.Width / 2f, cy + s * 1.3f);
+                    g.DrawString(lbl, f, selfBrush, cx - ls2.Width / 2f, cy + s * 1.3f);
                 }
             }
 
