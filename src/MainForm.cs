@@ -715,6 +715,8 @@ public sealed class MainForm : Form
         _healthRows.SuspendLayout();
         // Rows are rebuilt from scratch each time, so the number of health results can change
         // between runs.
+        // The old rows are disposed along with their fonts, so their handles are not left behind.
+        foreach (var c in _healthRows.Controls.Cast<Control>().ToArray()) using (c.Font) c.Dispose();
         _healthRows.Controls.Clear();
         _healthRows.RowStyles.Clear();
         _healthRows.RowCount = results.Count;

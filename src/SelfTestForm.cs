@@ -62,6 +62,8 @@ public sealed class SelfTestForm : Form
         // refills the rows mid-run; it is re-enabled at the end.
         _btnRetry.Enabled = false;
         // Each pass rebuilds the list from scratch, so the y offset restarts at 0 along with it.
+        // The old rows are disposed along with their fonts, so their handles are not left behind.
+        foreach (var c in _rows.Controls.Cast<Control>().ToArray()) using (c.Font) c.Dispose();
         _rows.Controls.Clear();
         var y = 0;
         void Row(string name, HealthStatus status, string detail)
