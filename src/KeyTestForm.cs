@@ -266,6 +266,9 @@ public sealed class KeyTestForm : Form
         // only after the await, back on the UI thread.
         var opened = await Task.Run(OpenPorts);
         _links.AddRange(opened);
+        // A window closed while the ports were opening has already run ClosePorts, so these are
+        // released here.
+        if (IsDisposed) { ClosePorts(); return; }
 
         foreach (var link in _links)
         {
