@@ -270,7 +270,9 @@ public sealed class KeyTestForm : Form
         // released here.
         if (IsDisposed) { ClosePorts(); return; }
 
-        foreach (var link in _links)
+        // Only this scan's own links get threads, so a rescan started meanwhile never gives a port
+        // a second reader.
+        foreach (var link in opened)
         {
             // 每条链路独立读线程：自报帧识别模块身份，其余帧按文本解析。
             new Thread(() => ReadLoop(link)) { IsBackground = true }.Start();
