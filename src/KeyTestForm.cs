@@ -427,6 +427,8 @@ public sealed class KeyTestForm : Form
             var item = Items.First(i => i.Device.Equals(device, StringComparison.OrdinalIgnoreCase));
             chip.Text = item.Display;
         }
+        // The pass notice from the last round goes, so a retest never shows it early.
+        _lblStatus.Text = "进度已重置，逐个按下面板上的键和旋钮即可。";
         UpdateProgress();
     }
 

@@ -201,8 +201,13 @@ public class HardwareTests
             using (var w = new StreamWriter(fifo)) w.Write("B1 7,DTO,0\nL1 6,E04_HDG,2\n");
             await TestHost.Until(() => chips["DTO"].BackColor == Theme.StatusOk && chips["E04_HDG"].BackColor == Theme.StatusOk, "两个芯片变绿");
             Assert.Equal(("HDG 航向旋钮 ▶", "已测 2 / 59"), (chips["E04_HDG"].Text, progress.Text));
+            using (var fifo = new FileStream(Path.Combine(TestHost.PanelDir, "control"), FileMode.Open, FileAccess.Write))
+            using (var w = new StreamWriter(fifo)) w.Write(string.Concat(chips.Keys.Select(d => $"B1 7,{d},0\n")));
+            await TestHost.Until(() => progress.Text == "已测 59 / 59", "全部通过");
+            Assert.Equal("全部输入通过 ✓ 面板按键与旋钮工作正常。", status.Text);
             TestHost.Find<RoundedButton>(form, "重置进度").PerformClick();
             Assert.Equal((Theme.Bg, "HDG 航向旋钮", "已测 0 / 59"), (chips["E04_HDG"].BackColor, chips["E04_HDG"].Text, progress.Text));
+            Assert.DoesNotContain("通过", status.Text);   // 重测时不能还挂着上一轮的「全部通过」
             Assert.Equal(Theme.Bg, chips["DTO"].BackColor);
             var from = Log().Length;
             var on = TestHost.Find<RoundedButton>(form, "背光开");
