@@ -64,8 +64,8 @@ public sealed class BacklightBridge
             var exe = MobiflightService.ResolveExecutable(_settings);
             // If no executable resolves, MobiFlight counts as not running and the bridge may hold
             // the board.
-            var sim = exe != null && MobiflightService.IsRunning(exe);
-            if (sim)
+            var running = exe != null && MobiflightService.IsRunning(exe);
+            if (running)
             {
                 // Handover: MobiFlight owns the board while it is running; releasing the port
                 // avoids any two-writers window while MobiFlight initializes.

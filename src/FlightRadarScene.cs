@@ -277,8 +277,8 @@ public sealed class FlightRadarScene : IShowcaseScene
                         else
                         {
                             // 呼号已设置但本帧不在半径内：给出明确提示，不留空行
-                            using var starFont = new Font("Microsoft YaHei UI", s * 3.2f);
-                            g.DrawString($"{key} · 当前不在雷达范围内", starFont, inkD, tx, rowY + s * 4.6f);
+                            using var noteFont = new Font("Microsoft YaHei UI", s * 3.2f);
+                            g.DrawString($"{key} · 当前不在雷达范围内", noteFont, inkD, tx, rowY + s * 4.6f);
                             rowY += s * 16f;
                         }
                     }

@@ -219,16 +219,16 @@ public sealed class FlightToolsForm : Form
             double head = D(ws) * Math.Cos(Rad(diff));             // 顶风为正
             double cross = D(ws) * Math.Sin(Rad(diff));            // 侧风，右侧为正
             // 偏流角 = asin(风速 × sin(风角) / 真空速)
-            double need = Deg(Math.Asin(Math.Clamp((D(ws) * Math.Sin(Rad(diff))) / D(tas), -1, 1)));
+            double drift = Deg(Math.Asin(Math.Clamp((D(ws) * Math.Sin(Rad(diff))) / D(tas), -1, 1)));
             // The heading is the track plus the drift angle (the nose turns into the wind), wrapped
             // to 0–360. In the example, 240 + 4.8 ≈ 245°.
-            double hdg = Norm360(D(rwy) + need);
+            double hdg = Norm360(D(rwy) + drift);
             // Ground speed is TAS along the track less the headwind component. In the example, 120
             // × cos 4.8° − 17.3 ≈ 102 kt.
-            double gs = D(tas) * Math.Cos(Rad(need)) - D(ws) * Math.Cos(Rad(diff));
+            double gs = D(tas) * Math.Cos(Rad(drift)) - D(ws) * Math.Cos(Rad(diff));
             result.ForeColor = Theme.TextPrimary;
             result.Text = $"跑道风分量：{(head >= 0 ? "顶风" : "顺风")} {Math.Abs(head):F0} kt · 侧风 {Math.Abs(cross):F0} kt（风从{(cross >= 0 ? "右" : "左")}侧来）\r\n"
-                + $"偏流修正：{(need >= 0 ? "右" : "左")}修 {Math.Abs(need):F1}° · 应飞航向 {hdg:F0}°\r\n"
+                + $"偏流修正：{(drift >= 0 ? "右" : "左")}修 {Math.Abs(drift):F1}° · 应飞航向 {hdg:F0}°\r\n"
                 + $"预计地速：{gs:F0} kt";
         });
         return b;

@@ -21,14 +21,14 @@ public static class GeoLocationService
     {
         // The second provider is asked only when the first yields null, whether from a network
         // error, a non-success status or a missing offset.
-        IpLocation? ctx = await TryIpApiAsync() ?? await TryIpWhoAsync();
-        if (ctx is null)
+        IpLocation? loc = await TryIpApiAsync() ?? await TryIpWhoAsync();
+        if (loc is null)
         {
             return null;
         }
 
         // 坐标越界
-        if (ctx.Lat is < -90 or > 90 || ctx.Lon is < -180 or > 180)
+        if (loc.Lat is < -90 or > 90 || loc.Lon is < -180 or > 180)
         {
             return null;
         }
@@ -38,12 +38,12 @@ public static class GeoLocationService
             (int)TimeZoneInfo.Local.GetUtcOffset(DateTimeOffset.Now).TotalSeconds;
         // Offsets must match to the second. A provider offset of 28800 passes only if the local
         // zone is UTC+8 at this instant, so local daylight saving is taken into account.
-        if (ctx.UtcOffsetSeconds != localOffsetSeconds)
+        if (loc.UtcOffsetSeconds != localOffsetSeconds)
         {
             return null;
         }
 
-        return ctx;
+        return loc;
     }
 
     // ---------- Provider 1：ip-api.com（一个请求、flat 字段、含 offset）----------

@@ -290,12 +290,12 @@ public sealed class MainForm : Form
         healthStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 38f));
         healthStack.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         var healthHead = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card };
-        var ht = new Label
+        var healthTitle = new Label
         {
             Text = "开机体检", Font = Theme.Ui(13f, FontStyle.Bold),
             ForeColor = Theme.TextPrimary, AutoSize = true, Location = new Point(0, 4),
         };
-        healthHead.Controls.Add(ht);
+        healthHead.Controls.Add(healthTitle);
         var btnRefresh = new RoundedButton
         {
             Text = "刷新", Font = Theme.Ui(9f), ForeColor = Theme.TextSecondary,
@@ -525,7 +525,7 @@ public sealed class MainForm : Form
 
     private void BuildTray()
     {
-        var tray = new ContextMenuStrip();
+        var menu = new ContextMenuStrip();
         var open = new ToolStripMenuItem("打开启动器") { Font = new Font(Font, FontStyle.Bold) };
         open.Click += (_, _) => ShowFromTray();
         var start = new ToolStripMenuItem("开始飞行");
@@ -546,14 +546,14 @@ public sealed class MainForm : Form
         feedback.Click += (_, _) => { ShowFromTray(); using var dlg = new FeedbackForm(); dlg.ShowDialog(this); };
         var exit = new ToolStripMenuItem("退出");
         exit.Click += (_, _) => { _reallyExit = true; Close(); };
-        tray.Items.AddRange([
+        menu.Items.AddRange([
             open, start, showcase, new ToolStripSeparator(),
             _trayRolePfd, _trayRoleMfd, new ToolStripSeparator(),
             toMobiflight, settingsItem, feedback, exit,
         ]);
         _tray.Icon = AppIcon;
         _tray.Text = "TELRAVEL 启动器";
-        _tray.ContextMenuStrip = tray;
+        _tray.ContextMenuStrip = menu;
         _tray.Visible = true;
         _tray.DoubleClick += (_, _) => ShowFromTray();
     }

@@ -57,8 +57,8 @@ public static class MobiFlightBundle
         </configuration>
         """;
 
-    // 事件模块文件名：WasmWasmFile 用于比对随包与已装版本；WasmOldFile 是旧名，装入后清理。
-    private const string WasmWasmFile = "MobiFlightWasmModule.wasm";
+    // 事件模块文件名：WasmFile 用于比对随包与已装版本；WasmOldFile 是旧名，装入后清理。
+    private const string WasmFile = "MobiFlightWasmModule.wasm";
     private const string WasmOldFile = "StandaloneModule.wasm";
     // 最近一次写入模式（DeployWasmModules）的逐模拟结果；null = 本次会话尚未装过。
     public static IReadOnlyList<WasmSimResult>? LastWasmResults { get; private set; }
@@ -433,10 +433,10 @@ public static class MobiFlightBundle
             // and the seeded user.config is written where it is never read.
             sb.Append(alphabet[((b0 & 0xe0) >> 5) | ((b3 & 0x60) >> 2)]);
             sb.Append(alphabet[((b1 & 0xe0) >> 5) | ((b4 & 0x60) >> 2)]);
-            var unite = (byte)(b2 >> 5);
-            if ((b3 & 0x80) != 0) unite |= 0x8;
-            if ((b4 & 0x80) != 0) unite |= 0x10;
-            sb.Append(alphabet[unite]);
+            var combined = (byte)(b2 >> 5);
+            if ((b3 & 0x80) != 0) combined |= 0x8;
+            if ((b4 & 0x80) != 0) combined |= 0x10;
+            sb.Append(alphabet[combined]);
         } while (i < len);
         return sb.ToString();     // 每 5 字节一组，每组 8 字符
     }
@@ -637,7 +637,7 @@ public static class MobiFlightBundle
         // If no executable resolves, the source is null and every sim is reported as Failed
         // instead of throwing.
         var srcModuleDir = string.IsNullOrEmpty(mfDir) ? null : Path.Combine(mfDir, "MSFS2020-module", "mobiflight-event-module");
-        string? srcWasmMd5 = srcModuleDir == null ? null : Md5Of(Path.Combine(srcModuleDir, "modules", WasmWasmFile));
+        string? srcWasmMd5 = srcModuleDir == null ? null : Md5Of(Path.Combine(srcModuleDir, "modules", WasmFile));
 
         foreach (var (label, communityDir) in sims)
         {
@@ -650,7 +650,7 @@ public static class MobiFlightBundle
                 }
 
                 var targetDir = Path.Combine(communityDir, "mobiflight-event-module");
-                var existingMd5 = Md5Of(Path.Combine(targetDir, "modules", WasmWasmFile));
+                var existingMd5 = Md5Of(Path.Combine(targetDir, "modules", WasmFile));
 
                 // Only the main module file's hash is compared. Other files in the module folder
                 // do not affect Current.
@@ -666,7 +666,7 @@ public static class MobiFlightBundle
                 }
 
                 // This is captured before copying and decides UpdatedNow versus InstalledNow.
-                var wasExisted = existingMd5 != null || Directory.Exists(targetDir);
+                var existed = existingMd5 != null || Directory.Exists(targetDir);
 
                 // 复制整个模块目录
                 CopyDirectory(srcModuleDir, targetDir);
@@ -677,11 +677,11 @@ public static class MobiFlightBundle
                 if (File.Exists(oldPath)) File.Delete(oldPath);
 
                 // 验证
-                var installedMd5 = Md5Of(Path.Combine(targetDir, "modules", WasmWasmFile));
+                var installedMd5 = Md5Of(Path.Combine(targetDir, "modules", WasmFile));
                 // The installed file is re-hashed. A mismatch or unreadable file is reported as
                 // Failed instead of as success.
                 results.Add(installedMd5 == srcWasmMd5
-                    ? new WasmSimResult(label, wasExisted ? WasmSimStatus.UpdatedNow : WasmSimStatus.InstalledNow, communityDir, null)
+                    ? new WasmSimResult(label, existed ? WasmSimStatus.UpdatedNow : WasmSimStatus.InstalledNow, communityDir, null)
                     : new WasmSimResult(label, WasmSimStatus.Failed, communityDir, "复制后校验不一致"));
             }
             catch (Exception ex)

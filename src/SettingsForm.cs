@@ -133,10 +133,10 @@ public sealed class SettingsForm : Form
         var locLon = settings.ShowcaseWeatherLon;
         // When the location is not pinned, the last automatically found location is shown instead
         // of the stored pinned one. The cached city is used only if it is non-empty.
-        if (!settings.ShowcaseLocationPinned && settings.CachedLat is { } cla && settings.CachedLon is { } clo)
+        if (!settings.ShowcaseLocationPinned && settings.CachedLat is { } cachedLat && settings.CachedLon is { } cachedLon)
         {
             locCity = string.IsNullOrEmpty(settings.CachedCity) ? locCity : settings.CachedCity;
-            locLat = cla; locLon = clo;
+            locLat = cachedLat; locLon = cachedLon;
         }
         var locRow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Theme.Bg, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Margin = new Padding(0) };
         SetupLocBox(_txtLocCity, locCity, 96);
@@ -214,12 +214,12 @@ public sealed class SettingsForm : Form
             else if (_locEdited)
             {
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
-                // Because of short-circuiting, lo is only parsed once the latitude has passed its
+                // Because of short-circuiting, lon is only parsed once the latitude has passed its
                 // checks. Empty text fails to parse and is rejected.
-                if (!double.TryParse(_txtLocLat.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out var ll)
-                    || ll is < -90 or > 90
-                    || !double.TryParse(_txtLocLon.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out var lo)
-                    || lo is < -180 or > 180)
+                if (!double.TryParse(_txtLocLat.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out var lat)
+                    || lat is < -90 or > 90
+                    || !double.TryParse(_txtLocLon.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out var lon)
+                    || lon is < -180 or > 180)
                 {
                     MessageBox.Show(this, "常驻位置的经纬度格式不对：纬度应在 -90 到 90、经度在 -180 到 180 之间（小数格式，如 31.91 / 120.26）。", "常驻位置",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -228,8 +228,8 @@ public sealed class SettingsForm : Form
                     return;
                 }
                 _settings.ShowcaseWeatherCity = _txtLocCity.Text.Trim();
-                _settings.ShowcaseWeatherLat = ll;
-                _settings.ShowcaseWeatherLon = lo;
+                _settings.ShowcaseWeatherLat = lat;
+                _settings.ShowcaseWeatherLon = lon;
                 _settings.ShowcaseLocationPinned = true;
             }
             _settings.ThemeMode = _themeMode;
@@ -299,7 +299,7 @@ public sealed class SettingsForm : Form
     private void RefreshSimButtons()
     {
         for (var i = 0; i < _btnSim.Length; i++)
-            StyleThemeButton(_btnSim[i], Simulators.Known[i].key == _simKey);
+            StyleToggleButton(_btnSim[i], Simulators.Known[i].key == _simKey);
     }
 
     private void AddTextRow(TableLayoutPanel layout, int row, string label, TextBox box, string value)
@@ -324,16 +324,16 @@ public sealed class SettingsForm : Form
 
     private void RefreshThemeButtons()
     {
-        StyleThemeButton(_btnThemeDark, _themeMode == "dark");
-        StyleThemeButton(_btnThemeLight, _themeMode == "light");
+        StyleToggleButton(_btnThemeDark, _themeMode == "dark");
+        StyleToggleButton(_btnThemeLight, _themeMode == "light");
     }
 
     private void RefreshShowcaseButtons()
     {
         for (var i = 0; i < _btnShowcaseIdle.Length; i++)
-            StyleThemeButton(_btnShowcaseIdle[i], ShowcaseIdleOptions[i] == _showcaseIdle);
+            StyleToggleButton(_btnShowcaseIdle[i], ShowcaseIdleOptions[i] == _showcaseIdle);
         for (var i = 0; i < _btnShowcaseRotate.Length; i++)
-            StyleThemeButton(_btnShowcaseRotate[i], ShowcaseRotateOptions[i] == _showcaseRotate);
+            StyleToggleButton(_btnShowcaseRotate[i], ShowcaseRotateOptions[i] == _showcaseRotate);
     }
 
     private void AddOptionRow(TableLayoutPanel layout, int row, string label, RoundedButton[] buttons, string[] texts, Action<int> onPick)
@@ -375,7 +375,7 @@ public sealed class SettingsForm : Form
     /// This styling is shared by every toggle row: the selected button is amber and the others use
     /// the dark fill.
     /// </summary>
-    private static void StyleThemeButton(RoundedButton btn, bool selected)
+    private static void StyleToggleButton(RoundedButton btn, bool selected)
     {
         btn.FillColor = selected ? Theme.Amber : Theme.DarkButton;
         btn.FillHoverColor = selected ? Theme.AmberHover : Theme.DarkButtonHover;

@@ -231,10 +231,10 @@ namespace SolveRen
             var cutoff = DateTimeOffset.UtcNow.AddMinutes(-5);
             // Stale keys are collected first because removing from a Dictionary while enumerating
             // it throws.
-            var stale2 = new List<string>();
+            var expired = new List<string>();
             foreach (var kvp in _flightMap)
-                if (kvp.Value.SeenAt < cutoff) stale2.Add(kvp.Key);
-            foreach (var k in stale2) _flightMap.Remove(k);
+                if (kvp.Value.SeenAt < cutoff) expired.Add(kvp.Key);
+            foreach (var k in expired) _flightMap.Remove(k);
 
             // A snapshot copy is published so scenes never enumerate the live map while a later
             // refresh changes it.
@@ -302,15 +302,15 @@ namespace SolveRen
             double t = ctx.Seconds;
             // Period 2π/0.11 ≈ 57 s. The same value drives both the rotation angle and the roll
             // pointer.
-            double pitch = 3.4 * Math.Sin(t * 0.11);         // ±3.4° 缓荡
+            double roll = 3.4 * Math.Sin(t * 0.11);          // ±3.4° 缓荡
             // The horizon drifts up to 4.5% of the dial radius, with a period of about 90 s.
-            float yaw = (float)(rr * 0.045 * Math.Sin(t * 0.07 + 1.3));
+            float pitch = (float)(rr * 0.045 * Math.Sin(t * 0.07 + 1.3));
 
             // —— 外圈表盘 ——
-            using (var probe = new SolidBrush(Color.FromArgb(16, 20, 26)))
+            using (var face = new SolidBrush(Color.FromArgb(16, 20, 26)))
             using (var rim = new Pen(Color.FromArgb(46, 54, 64), Math.Max(2f, u * 0.35f)))
             {
-                g.FillEllipse(probe, cx - rr, cy - rr, rr * 2, rr * 2);
+                g.FillEllipse(face, cx - rr, cy - rr, rr * 2, rr * 2);
                 g.DrawEllipse(rim, cx - rr, cy - rr, rr * 2, rr * 2);
             }
 
@@ -325,8 +325,8 @@ namespace SolveRen
                 g.SetClip(path);
             }
             g.TranslateTransform(cx, cy);
-            g.RotateTransform((float)pitch);
-            g.TranslateTransform(0, yaw);
+            g.RotateTransform((float)roll);
+            g.TranslateTransform(0, pitch);
             // 天/地半球：足够大的长方形盖住旋转后圆里的任何缝隙
             using (var sky = new SolidBrush(Sky))
             using (var gnd = new SolidBrush(Ground))
@@ -351,16 +351,16 @@ namespace SolveRen
 
             // —— 顶部滚转刻度：0°、±10/20/30/45°，0° 更长 ——
             using (var tick = new Pen(InkDim, Math.Max(1.5f, u * 0.25f)))
-                foreach (int t10 in new[] { -45, -30, -20, -10, 0, 10, 20, 30, 45 })
+                foreach (int mark in new[] { -45, -30, -20, -10, 0, 10, 20, 30, 45 })
                 {
                     // Subtracting 90° turns screen angle 0 (pointing right) into straight up.
-                    double a = (t10 - 90) * Math.PI / 180;    // 0°（机头）朝顶
-                    float r0 = br * 0.99f, r1 = br * (t10 == 0 ? 0.82f : 0.88f);
+                    double a = (mark - 90) * Math.PI / 180;   // 0°（机头）朝顶
+                    float r0 = br * 0.99f, r1 = br * (mark == 0 ? 0.82f : 0.88f);
                     g.DrawLine(tick, cx + (float)(r0 * Math.Cos(a)), cy + (float)(r0 * Math.Sin(a)),
                         cx + (float)(r1 * Math.Cos(a)), cy + (float)(r1 * Math.Sin(a)));
                 }
             // The pointer reuses the rotation angle, so it moves in step with the ball.
-            double ha = (pitch - 90) * Math.PI / 180;          // 滚转指针
+            double ha = (roll - 90) * Math.PI / 180;           // 滚转指针
             float tipX = cx + (float)(br * 0.9 * Math.Cos(ha));
             float tipY = cy + (float)(br * 0.9 * Math.Sin(ha));
             using (var bug = new SolidBrush(AmberInk))
@@ -370,9 +370,9 @@ namespace SolveRen
             }
 
             // —— 固定飞机符号（中心）——
-            using var arc = new Pen(AmberInk, Math.Max(3f, u * 0.55f)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-            g.DrawLine(arc, cx - br * 0.46f, cy, cx - br * 0.13f, cy + br * 0.07f);
-            g.DrawLine(arc, cx + br * 0.13f, cy + br * 0.07f, cx + br * 0.46f, cy);
+            using var wings = new Pen(AmberInk, Math.Max(3f, u * 0.55f)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+            g.DrawLine(wings, cx - br * 0.46f, cy, cx - br * 0.13f, cy + br * 0.07f);
+            g.DrawLine(wings, cx + br * 0.13f, cy + br * 0.07f, cx + br * 0.46f, cy);
             using (var dot = new SolidBrush(AmberInk))
                 g.FillEllipse(dot, cx - u * 0.55f, cy - u * 0.55f, u * 1.1f, u * 1.1f);
 
