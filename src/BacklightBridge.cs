@@ -113,9 +113,6 @@ public sealed class BacklightBridge
         try { _port?.Close(); } catch { }
         try { _port?.Dispose(); } catch { }
         _port = null;
-        if (MobiFlightBundle.BridgeHeldModule != null)
-        {
-            MobiFlightBundle.BridgeHeldModule = null;
-        }
+        MobiFlightBundle.BridgeHeldModule = null;
     }
 }

@@ -135,8 +135,7 @@ public sealed class FlightRadarScene : IShowcaseScene
                     }
                 }
 
-                var uv = Project(lat, lon, lat0, lon0);
-                double dN = uv.Dn, dE = uv.De;
+                var (dN, dE) = Project(lat, lon, lat0, lon0);
                 double dist = Math.Sqrt(dN * dN + dE * dE);
                 // Planes outside the radius are dropped here, so trails, the tracking lookup and
                 // the flight count all see only on-disc flights.
@@ -232,15 +231,14 @@ public sealed class FlightRadarScene : IShowcaseScene
             float ty = area.Y + area.Height * 0.140f;
             using (var big = new Font("Segoe UI", s * 10f, FontStyle.Bold))
             using (var ink = new SolidBrush(Ink))
-            using (var inkD = new SolidBrush(InkDim))
             {
                 g.DrawString($"{plotted.Count}", big, ink, tx, ty);
                 using var lab = new Font("Microsoft YaHei UI", s * 3.6f);
                 var sz = g.MeasureString($"{plotted.Count}", big);
-                g.DrawString("架航班", lab, inkD, tx + sz.Width + s * 1.2f, ty + s * 5.2f);
+                g.DrawString("架航班", lab, inkDim, tx + sz.Width + s * 1.2f, ty + s * 5.2f);
 
                 using var sub = new Font("Microsoft YaHei UI", s * 2.5f);
-                g.DrawString($"半径 {radiusKm:0} km · 公开 ADS-B 实时跟踪", sub, inkD, tx, ty + s * 12.5f);
+                g.DrawString($"半径 {radiusKm:0} km · 公开 ADS-B 实时跟踪", sub, inkDim, tx, ty + s * 12.5f);
 
                 float rowY = ty + s * 20f;
 
@@ -249,7 +247,7 @@ public sealed class FlightRadarScene : IShowcaseScene
                 {
                     using (var hdr = new Font("Microsoft YaHei UI", s * 2.6f))
                     {
-                        g.DrawString("追踪航班 · TRACKING", hdr, inkD, tx, rowY);
+                        g.DrawString("追踪航班 · TRACKING", hdr, inkDim, tx, rowY);
                         if (trackIdx >= 0)
                         {
                             var t = plotted[trackIdx];
@@ -278,7 +276,7 @@ public sealed class FlightRadarScene : IShowcaseScene
                         {
                             // 呼号已设置但本帧不在半径内：给出明确提示，不留空行
                             using var noteFont = new Font("Microsoft YaHei UI", s * 3.2f);
-                            g.DrawString($"{key} · 当前不在雷达范围内", noteFont, inkD, tx, rowY + s * 4.6f);
+                            g.DrawString($"{key} · 当前不在雷达范围内", noteFont, inkDim, tx, rowY + s * 4.6f);
                             rowY += s * 16f;
                         }
                     }
@@ -294,7 +292,7 @@ public sealed class FlightRadarScene : IShowcaseScene
                     using (var amb = new SolidBrush(Amber))
                     using (var callBig = new Font("Segoe UI", s * 6.2f, FontStyle.Bold))
                     {
-                        g.DrawString("最近航班 · NEAREST", hdr, inkD, tx, y);
+                        g.DrawString("最近航班 · NEAREST", hdr, inkDim, tx, y);
                         g.DrawString(nCs, callBig, amb, tx, y + s * 4.2f);
                         var nrows = new List<(string k, string v)>();
                         if (!string.IsNullOrEmpty(n.Fl.Type)) nrows.Add(("机型", n.Fl.Type));
@@ -312,7 +310,7 @@ public sealed class FlightRadarScene : IShowcaseScene
                         using var rv = new Font("Segoe UI", s * 2.9f);
                         foreach (var (k, v) in nrows)
                         {
-                            g.DrawString(k, rf, inkD, tx, rowY2);
+                            g.DrawString(k, rf, inkDim, tx, rowY2);
                             g.DrawString(v, rv, ink, tx + s * 9.5f, rowY2 - s * 0.2f);
                             rowY2 += s * 5.6f;
                         }
@@ -322,8 +320,7 @@ public sealed class FlightRadarScene : IShowcaseScene
 
             // 注解
             using (var fnt = new Font("Microsoft YaHei UI", s * 2f))
-            using (var amb = new SolidBrush(InkDim))
-                g.DrawString("数据：adsb.lol / OpenSky 公开 ADS-B 网络 · 仅供模拟飞行氛围展示，非航行资料", fnt, amb, area.X + s * 2, area.Bottom - s * 10.5f);
+                g.DrawString("数据：adsb.lol / OpenSky 公开 ADS-B 网络 · 仅供模拟飞行氛围展示，非航行资料", fnt, inkDim, area.X + s * 2, area.Bottom - s * 10.5f);
         }
         AttitudeClockScene.DrawFooter(g, area, ctx);
     }

@@ -362,7 +362,7 @@ public sealed class FlightToolsForm : Form
 
     private static void RefreshRow(ConvRow row)
     {
-        double v = (double)row.Input.Value;
+        double v = D(row.Input);
         double res = row.AToB ? row.Forward(v) : row.Backward(v);
         row.Output.Text = res.ToString("F2") + " " + (row.AToB ? row.UnitB : row.UnitA);
     }

@@ -173,9 +173,9 @@ public static class MobiFlightBundle
             // 4) MSFS 事件模块装进各模拟的 Community 目录（缺失则装入，版本不一致则覆盖）。静默、非致命。
             foreach (var r in DeployWasmModules(settings))
             {
-                if (r.Status == MobiFlightBundle.WasmSimStatus.InstalledNow)
+                if (r.Status == WasmSimStatus.InstalledNow)
                     notes.Add($"已把事件模块装入 {r.Sim} 的 Community 目录");
-                else if (r.Status == MobiFlightBundle.WasmSimStatus.UpdatedNow)
+                else if (r.Status == WasmSimStatus.UpdatedNow)
                     notes.Add($"已把 {r.Sim} 的事件模块更新到随包版本");
             }
             return (true, string.Join("；", notes));
@@ -217,17 +217,15 @@ public static class MobiFlightBundle
             }
 
             // 已存路径为空或文件不存在时，默认指向部署的配置
-            var pfdDefault = pfdMf;
-            var mfdDefault = mfdMf;
             var defaultsChanged = false;
             if (string.IsNullOrWhiteSpace(settings.PfdConfigPath) || !File.Exists(settings.PfdConfigPath))
             {
-                settings.PfdConfigPath = pfdDefault;
+                settings.PfdConfigPath = pfdMf;
                 defaultsChanged = true;
             }
             if (string.IsNullOrWhiteSpace(settings.MfdConfigPath) || !File.Exists(settings.MfdConfigPath))
             {
-                settings.MfdConfigPath = mfdDefault;
+                settings.MfdConfigPath = mfdMf;
                 defaultsChanged = true;
             }
             // Settings are saved only when a path was replaced, which avoids rewriting the file on

@@ -161,7 +161,7 @@ namespace SolveRen
             // refreshed.
             if (loc == null || IsDisposed) return;
             // An empty city name keeps the previous one, but the coordinates are always replaced.
-            if (!string.IsNullOrEmpty(loc.City)) _ctx.LocCity = loc.City!;
+            if (!string.IsNullOrEmpty(loc.City)) _ctx.LocCity = loc.City;
             _ctx.LocLat = loc.Lat; _ctx.LocLon = loc.Lon;
             _settings.CachedCity = _ctx.LocCity;
             _settings.CachedLat = loc.Lat;
