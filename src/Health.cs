@@ -241,11 +241,11 @@ public sealed class MobiFlightCheck : IHealthCheck
         // file match. The co-located copy is checked before the bundled one.
         if (string.Equals(full, Path.GetFullPath(MobiFlightBundle.CoLocatedExe), StringComparison.OrdinalIgnoreCase))
         {
-            return new HealthResult("MobiFlight", HealthStatus.Ok, "已随包就位 · v11.3.1");
+            return new HealthResult("MobiFlight", HealthStatus.Ok, $"已随包就位 · v{MobiFlightBundle.BundledVersion}");
         }
         if (string.Equals(full, Path.GetFullPath(MobiFlightBundle.BundledExe), StringComparison.OrdinalIgnoreCase))
         {
-            return new HealthResult("MobiFlight", HealthStatus.Ok, "捆绑版已部署 · v11.3.1");
+            return new HealthResult("MobiFlight", HealthStatus.Ok, $"捆绑版已部署 · v{MobiFlightBundle.BundledVersion}");
         }
         return new HealthResult("MobiFlight", HealthStatus.Ok, "已发现本机安装 · 开始飞行直接使用");
     }

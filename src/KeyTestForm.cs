@@ -452,7 +452,7 @@ public sealed class KeyTestForm : Form
         {
             // Output 0 receives the brightness value. For example, 255 sends "2,0,255;" and 0
             // sends "2,0,0;".
-            link.Port.Write($"2,0,{value};");
+            link.Port.Write($"2,{MobiFlightBundle.BacklightDeviceIndex},{value};");
             _lblStatus.Text = value > 0
                 ? "已给 B1 发背光全开指令（输出 0 = BRT_PWM）。灯没亮请检查面板 12V 供电。"
                 : "已关闭背光。";
